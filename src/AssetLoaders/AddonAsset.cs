@@ -1,5 +1,5 @@
 using Cyneno.SideloaderMint.Addons;
-using Cyneno.SideloaderMint.Addons.AddonManifest;
+using static Cyneno.SideloaderMint.Addons.AddonManifest;
 
 namespace Cyneno.SideloaderMint.AssetLoaders
 {

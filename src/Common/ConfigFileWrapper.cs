@@ -59,6 +59,13 @@ internal class ConfigFileWrapper
     {
         Plugin.Log.LogDebug("Recreating config file...");
 
+        // A value changed since its entry was bound, in the mod panel say, is the one restored.
+        foreach (var trackedBoolEntry in _trackedBoolEntries)
+            trackedBoolEntry.SavedConfigValue = ConfigFile.Bind(trackedBoolEntry.Section, trackedBoolEntry.Key, trackedBoolEntry.DefaultValue, (ConfigDescription)null).Value;
+
+        foreach (var trackedIntEntry in _trackedIntEntries)
+            trackedIntEntry.SavedConfigValue = ConfigFile.Bind(trackedIntEntry.Section, trackedIntEntry.Key, trackedIntEntry.DefaultValue, (ConfigDescription)null).Value;
+
         // Deleting the file drops every key that no tracked entry rebinds. File.Delete does
         // nothing when the file is missing.
         File.Delete(_configFilePath);
@@ -80,6 +87,11 @@ internal class ConfigFileWrapper
 
             BindFromSimpleConfigEntry(trackedIntEntry);
         }
+
+        // Entries are tracked again as they are bound for the next load, so the next rebuild drops
+        // an addon removed since.
+        _trackedBoolEntries.Clear();
+        _trackedIntEntries.Clear();
 
         Plugin.Log.LogInfo("Finished removing untracked config keys!");
     }
@@ -111,6 +123,14 @@ internal class ConfigFileWrapper
 
     public class SimpleConfigEntry<T>
     {
+        public SimpleConfigEntry(string category, string key, T defaultValue, string description)
+        {
+            Section = category;
+            Key = key;
+            DefaultValue = defaultValue;
+            Description = description;
+        }
+
         public string? Section { get; }
 
         public string Key { get; }

@@ -751,7 +751,7 @@ namespace Cyneno.SideloaderMint.Patchers
             foreach (var audioClipReference in addonAsset.AssetMapping!.ResourceReferences)
             {
                 var audioClip = 
-                    addonAsset.SourceAddon.LoadAudioClip(audioClipReference, stream: true);
+                    addonAsset.SourceAddon.LoadAudioClip(audioClipReference, gunSound: true);
 
                 audioClip.name = ReplacementAudioClipName;
                 newClips.Add(audioClip);

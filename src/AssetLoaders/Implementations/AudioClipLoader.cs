@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Cyneno.SideloaderMint.Addons;
-using Cyneno.SideloaderMint.Addons.AddonManifest;
+using static Cyneno.SideloaderMint.Addons.AddonManifest;
 using UnityEngine;
 
 namespace Cyneno.SideloaderMint.AssetLoaders.Implementations

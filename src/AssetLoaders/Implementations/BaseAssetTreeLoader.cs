@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Cyneno.SideloaderMint.Addons;
-using Cyneno.SideloaderMint.Addons.AddonManifest;
+using static Cyneno.SideloaderMint.Addons.AddonManifest;
 using Cyneno.SideloaderMint.Common.Structures;
 
 namespace Cyneno.SideloaderMint.AssetLoaders.Implementations

@@ -1,4 +1,4 @@
-using Cyneno.SideloaderMint.Addons.AddonManifest;
+using static Cyneno.SideloaderMint.Addons.AddonManifest;
 
 namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
 {

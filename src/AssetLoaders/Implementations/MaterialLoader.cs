@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cyneno.SideloaderMint.Addons;
-using Cyneno.SideloaderMint.Addons.AddonManifest;
+using static Cyneno.SideloaderMint.Addons.AddonManifest;
 using Cyneno.SideloaderMint.Common;
 using Cyneno.SideloaderMint.Common.Structures;
 using UnityEngine;

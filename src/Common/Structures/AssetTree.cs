@@ -320,6 +320,11 @@ public partial class AssetTree<TAsset>
         }
     }
 
+    public interface INode
+    {
+        int Level { get; }
+    }
+
     /// <summary>
     /// A node can have any number of exact-segment children but at most one wildcard child and one
     /// asset.

@@ -1,7 +1,7 @@
 using System;
 using Cyneno.SideloaderMint.Common.Validation;
-using Valve.Newtonsoft.Json;
-using Valve.Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Cyneno.SideloaderMint.Common.Validation;
 
