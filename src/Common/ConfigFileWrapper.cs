@@ -110,8 +110,8 @@ internal class ConfigFileWrapper
             throw new System.NullReferenceException("configEntry is null, this shouldn't happen");
         }
 
-        // Set only by BindBool and BindInt, so a first bind keeps the file's value and a rebind
-        // restores it. Each write is saved immediately.
+        // Set by BindBool, BindInt and ClearUntrackedEntries, so a first bind keeps the file's value
+        // and a rebind restores it. Each write is saved immediately.
         if (simpleConfigEntry.SavedConfigValue.HasValue)
         {
             configEntry.Value = simpleConfigEntry.SavedConfigValue.Value;
