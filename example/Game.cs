@@ -56,7 +56,7 @@ public class Game
         return source;
     }
 
-    public static AudioSource CreateAudioSource(string clipName)
+    private static AudioSource CreateAudioSource(string clipName)
     {
         var source = new GameObject("AudioSource").AddComponent<AudioSource>();
         source.clip = AudioClip.Create(clipName, 44100, 1, 44100, false);

@@ -70,7 +70,9 @@ namespace BepInEx.Configuration
 
         public override string GetSerializedValue() => Convert.ToString(_value, CultureInfo.InvariantCulture);
 
-        public override void SetSerializedValue(string value) => Value = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+        public override void SetSerializedValue(string value) => Value = Parse(value);
+
+        internal static T Parse(string value) => (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
     }
 
     public class ConfigFile
@@ -92,18 +94,19 @@ namespace BepInEx.Configuration
         {
             if (_entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
 
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var value = defaultValue;
             if (_orphanedEntries.Remove((section, key), out var text))
             {
                 try
                 {
-                    entry.SetSerializedValue(text);
+                    value = ConfigEntry<T>.Parse(text);
                 }
                 catch (FormatException)
                 {
                 }
             }
 
+            var entry = new ConfigEntry<T>(this, section, key, value, configDescription);
             _entries[(section, key)] = entry;
             Save();
             return entry;
@@ -122,15 +125,15 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            var lines = _entries.Values.Select(entry => (entry.Section, entry.Key, entry.Description?.Description, Value: entry.GetSerializedValue()))
-                .Concat(_orphanedEntries.Select(pair => (pair.Key.Section, pair.Key.Key, (string)null, Value: pair.Value)));
+            var lines = _entries.Values.Select(entry => (entry.Section, entry.Key, Description: entry.Description?.Description, Value: entry.GetSerializedValue()))
+                .Concat(_orphanedEntries.Select(pair => (pair.Key.Section, pair.Key.Key, Description: (string)null, Value: pair.Value)));
             var text = new StringBuilder();
             foreach (var section in lines.GroupBy(line => line.Section).OrderBy(group => group.Key, StringComparer.Ordinal))
             {
                 text.Append($"[{section.Key}]\n\n");
                 foreach (var line in section)
                 {
-                    if (line.Item3 != null) text.Append($"## {line.Item3}\n");
+                    if (line.Description != null) text.Append($"## {line.Description}\n");
                     text.Append($"{line.Key} = {line.Value}\n\n");
                 }
             }
