@@ -59,7 +59,7 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
                     if (assetMapping.ResourceReferences.Length == 0)
                     {
                         throw new ArgumentException(
-                            $"Asset mapping in '{addon.GUID}' for target " + $"'{assetMapping.Targets}' has no asset paths.");
+                            $"Asset mapping in '{addon.GUID}' for target " + $"'{Common.StringUtils.JoinValues(assetMapping.Targets)}' has no asset paths.");
                     }
 
                     // Only File references are checked for existence; other kinds pass unchecked.
