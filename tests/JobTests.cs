@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Cyneno.SideloaderMint.AssetLoaders;
 using Example;
 using FistVR;
 using UnityEngine;
@@ -49,6 +51,19 @@ public class JobTests(PluginFixture fixture)
         fixture.Load("A", Manifest(mappings), ("1.wav", Wav.Pcm16(101, 8000)), ("2.wav", Wav.Pcm16(102, 8000)),
             ("3.wav", Wav.Pcm16(103, 8000)), ("4.wav", Wav.Pcm16(104, 8000)));
 
+    /// <summary>The loaders of the started plugin, for objects of the game's shared assets.</summary>
+    private static MainLoader Loaders =>
+        (MainLoader)typeof(Plugin).GetField("_mainLoader", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+
+    /// <summary>An object with one renderer whose materials carry the named main textures.</summary>
+    private static GameObject WithMaterials(string name, params (string Material, string Texture)[] materials)
+    {
+        var gameObject = new GameObject(name);
+        gameObject.AddComponent<MeshRenderer>().sharedMaterials = materials.Select(pair => new Material
+            { name = pair.Material, mainTexture = new Texture2D(1, 1, TextureFormat.ARGB32, false) { name = pair.Texture } }).ToArray();
+        return gameObject;
+    }
+
     private string Played(string itemId, string eventType) => Capture(() => fixture.Game.PlayEvent(itemId, eventType));
 
     [Fact]
@@ -56,11 +71,17 @@ public class JobTests(PluginFixture fixture)
     {
         var material = LoadGameObject("M4",
                 Mapping("Texture", @"data\guns\m4:Steel:steel_albedo", "a.png"),
-                Mapping("Texture", @"data\guns\m4:Steel:steel_albedo:_BumpMap", "b.png"))
+                Mapping("Texture", @"data\guns\m4:Steel:steel_albedo:_BumpMap", "b.png"),
+                Mapping("Texture", @"data\guns\m4:Other:other", "b.png"))
             .GetComponent<MeshRenderer>().sharedMaterials.Single();
 
         Assert.Equal((64, 32), (material.mainTexture.width, material.mainTexture.height));
         Assert.Equal(16, material.GetTexture("_BumpMap").width);
+
+        // A shared object takes only cached textures; the uncached one is skipped, not the rest.
+        var shared = WithMaterials("M4", ("Other", "other"), ("Steel", "steel_albedo"));
+        Loaders.TextureLoader.ReplaceTextures(shared, @"data\guns\m4", SharedAssetInfo.SharedDoNotAllowNew);
+        Assert.Equal(new[] { 1, 64 }, shared.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.mainTexture.width));
     }
 
     [Fact]
@@ -69,6 +90,11 @@ public class JobTests(PluginFixture fixture)
         var gameObject = LoadGameObject("AK", Mapping("Material", @"data\guns\ak:Wood", "parts.bundle:NewSteel"));
 
         Assert.Equal("NewSteel", gameObject.GetComponent<MeshRenderer>().sharedMaterials.Single().name);
+
+        // A shared object takes only cached materials; the uncached one is skipped, not the rest.
+        var shared = WithMaterials("AK", ("Wood", "wood"), ("Other", "other"));
+        Loaders.MaterialLoader.ReplaceMaterials(shared, @"data\guns\ak", SharedAssetInfo.SharedDoNotAllowNew);
+        Assert.Equal(["NewSteel", "Other"], shared.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name));
     }
 
     [Fact]
@@ -77,6 +103,13 @@ public class JobTests(PluginFixture fixture)
         var gameObject = LoadGameObject("AK", Mapping("Mesh", @"data\guns\ak:AK:AKBody", "parts.bundle:NewBarrel"));
 
         Assert.Equal("NewBarrelMesh", gameObject.GetComponent<MeshFilter>().sharedMesh.name);
+
+        // A shared object takes only cached meshes; the uncached one is skipped, not the rest.
+        var shared = new GameObject("AK");
+        shared.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Other" };
+        shared.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "AKBody" };
+        Loaders.MeshLoader.ReplaceMeshes(shared, @"data\guns\ak", SharedAssetInfo.SharedDoNotAllowNew);
+        Assert.Equal(["Other", "NewBarrelMesh"], shared.GetComponentsInChildren<MeshFilter>().Select(f => f.sharedMesh.name));
     }
 
     [Fact]

@@ -15,6 +15,9 @@ namespace Cyneno.SideloaderMint.Patchers
     {
         private static AudioClipLoader _audioClipLoader;
 
+        // One generator for all plays; generators made within the same clock tick pick alike.
+        private static readonly Random _random = new();
+
         internal static void Initialize(AudioClipLoader audioClipLoader)
         {
             _audioClipLoader = audioClipLoader;
@@ -53,10 +56,9 @@ namespace Cyneno.SideloaderMint.Patchers
 
             try
             {
-                var random = new Random();
                 // Next(n) returns 0 to n-1. An empty ResourceReferences array makes the next line
                 // throw, which is logged below and leaves the clip unchanged.
-                var resourceIndex = random.Next(addonEntry.ResourceReferences.Length);
+                var resourceIndex = _random.Next(addonEntry.ResourceReferences.Length);
                 var resource = addonEntry.ResourceReferences[resourceIndex];
 
                 var clip = addonEntry.Addon.LoadAudioClip(resource, false);

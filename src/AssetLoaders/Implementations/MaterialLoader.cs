@@ -142,11 +142,10 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
 
                     if (newMaterial == null)
                     {
-                        // A cache miss ends the whole call here. Remaining renderers and materials
-                        // already swapped in this renderer are never assigned.
+                        // A cache miss skips only this material when new loads are not allowed.
                         if (sharedAssetInfo == SharedAssetInfo.SharedDoNotAllowNew)
                         {
-                            return;
+                            continue;
                         }
 
                         Plugin.LogVerbose($"[Material] {key}");

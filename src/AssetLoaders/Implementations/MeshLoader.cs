@@ -129,11 +129,10 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
                 Mesh newMesh = _cachedMeshesByTarget.GetValueOrNull(key);
                 if (newMesh == null)
                 {
-                    // A cache miss ends the whole call. Filters already handled keep their new
-                    // meshes, and the remaining ones are left untouched.
+                    // A cache miss skips only this filter when new loads are not allowed.
                     if (sharedAssetInfo == SharedAssetInfo.SharedDoNotAllowNew)
                     {
-                        return;
+                        continue;
                     }
 
                     Plugin.LogVerbose($"[Mesh] {key}");

@@ -135,10 +135,8 @@ internal class TextureLoader : BaseAssetTreeLoader
 
                     if (newTexture == null)
                     {
-                        // On a cache miss this returns from the whole method, so later materials
-                        // and renderers are left untouched and sharedMaterials is not written
-                        // back.
-                        if (sharedAssetInfo == SharedAssetInfo.SharedDoNotAllowNew) return;
+                        // A cache miss skips only this target when new loads are not allowed.
+                        if (sharedAssetInfo == SharedAssetInfo.SharedDoNotAllowNew) continue;
 
                         Plugin.LogVerbose($"[Texture] {fullName}");
 
