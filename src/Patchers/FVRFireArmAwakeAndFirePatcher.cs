@@ -1,14 +1,13 @@
 using FistVR;
 using HarmonyLib;
-using Cyneno.SideloaderMint;
 using Cyneno.SideloaderMint.Common;
 using Cyneno.SideloaderMint.Patchers.Extensions;
 
 namespace Cyneno.SideloaderMint.Patchers
 {
-	[HarmonyPriority(300)]
+	[HarmonyPriority(Priority.LowerThanNormal)]
 	[HarmonyPatch(typeof(FVRFireArm))]
-	internal static class FVRFireArmPatcher2
+	internal static class FVRFireArmAwakeAndFirePatcher
 	{
 		/// <summary>
 		/// Runs before the game's Fire. It records a shot only when the bolt or slide will come
