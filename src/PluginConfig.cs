@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using Cyneno.SideloaderMint.Addons;
 using Cyneno.SideloaderMint.Common;
 using Sodalite.ModPanel;
-using BepEx = BepInEx;
 
 namespace Cyneno.SideloaderMint
 {
@@ -16,7 +15,7 @@ namespace Cyneno.SideloaderMint
         private const string ConfigFileName = "Cyneno.SideloaderMint.cfg";
         private readonly ConfigFileWrapper _configFileWrapper;
 
-        public BepEx.Configuration.ConfigEntry<bool> EnableKeybindAddonReloading;
+        public ConfigEntry<bool> EnableKeybindAddonReloading;
 
         public ConfigEntry<bool> ClearUninstalledAddons;
         public ConfigEntry<bool> VerboseDebugLogsEnabled;
