@@ -11,7 +11,7 @@ namespace Cyneno.SideloaderMint.Patchers
     {
         [HarmonyLib.HarmonyPostfix]
         [HarmonyLib.HarmonyPatch(nameof(TubeFedShotgunBolt.UpdateBolt))]
-        private static void UpdateInteractionPostfix(TubeFedShotgunBolt __instance)
+        private static void UpdateBoltPostfix(TubeFedShotgunBolt __instance)
         {
             // Counts only while the bolt is held in hand and not held open. The check runs after
             // every UpdateBolt call, so it can repeat.
