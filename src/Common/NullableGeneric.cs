@@ -27,8 +27,6 @@ internal readonly struct NullableGeneric<T>
 
     public NullableGeneric(T value)
     {
-        HasValue = false;
-
         _value = value;
         HasValue = true;
     }

@@ -39,9 +39,8 @@ namespace Cyneno.SideloaderMint.Patchers
 
             if (_audioClipLoader == null)
             {
-                Plugin.Log.LogError($"Did not replace AudioClip '{__instance.clip}' because '{
-                    nameof(AudioSourcePatcher)
-                }' " + "has not been initialized yet.");
+                Plugin.Log.LogError($"Did not replace AudioClip '{__instance.clip}' because " +
+                                    $"'{nameof(AudioSourcePatcher)}' has not been initialized yet.");
 
                 return;
             }

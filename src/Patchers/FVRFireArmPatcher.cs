@@ -138,12 +138,12 @@ namespace Cyneno.SideloaderMint.Patchers
             // This is the firearm ItemID, the event and the magazine ItemID joined with ':'. It is
             // used only in log messages.
             var replacementKeysString = string.Join(
-                ':'.ToString(), 
+                ":", 
                 new [] { firearmItemId, gunEvent.ToString(), magazineItemId }
             );
 
             var fallbackKeysString = string.Join(
-                ':'.ToString(), 
+                ":", 
                 new [] { gunAudioSetName, gunEvent.ToString(), magazineItemId }
             );
 
@@ -481,8 +481,8 @@ namespace Cyneno.SideloaderMint.Patchers
         /// </summary>
         private static void ProcessGunEvent(FVRFirearmAudioSet firearmClipSetCopied, string itemID, string gunAudioSetName, GunEvent.Value gunEvent)
         {
-            var replacementKeysString = $"{itemID}:{gunEvent.ToString()}";
-            var fallbackKeysString = $"{gunAudioSetName}:{gunEvent.ToString()}";
+            var replacementKeysString = $"{itemID}:{gunEvent}";
+            var fallbackKeysString = $"{gunAudioSetName}:{gunEvent}";
 
             Plugin.LogVerbose($"Attempting to replace firearm audio for '{replacementKeysString}'" +
                                     $" and '{fallbackKeysString}'");
@@ -571,8 +571,8 @@ namespace Cyneno.SideloaderMint.Patchers
                     replacementKeys.AddRange(circumstanceTargetPath);
                     fallbackKeys.AddRange(circumstanceTargetPath);
 
-                    var replacementKeysString = StringUtils.JoinValues(replacementKeys, ':'.ToString());
-                    var fallbackKeysString = StringUtils.JoinValues(fallbackKeys, ':'.ToString());
+                    var replacementKeysString = StringUtils.JoinValues(replacementKeys, ":");
+                    var fallbackKeysString = StringUtils.JoinValues(fallbackKeys, ":");
 
                     Plugin.LogVerbose($"[SaveSlideForwardOverrideAudioEventsInFirearmTag] " +
                                             $"Attempting to load '{replacementKeysString}' and '{fallbackKeysString}'");
@@ -669,8 +669,8 @@ namespace Cyneno.SideloaderMint.Patchers
                     replacementKeys.AddRange(circumstanceTargetPath);
                     fallbackKeys.AddRange(circumstanceTargetPath);
 
-                    var replacementKeysString = StringUtils.JoinValues(replacementKeys, ':'.ToString());
-                    var fallbackKeysString = StringUtils.JoinValues(fallbackKeys, ':'.ToString());
+                    var replacementKeysString = StringUtils.JoinValues(replacementKeys, ":");
+                    var fallbackKeysString = StringUtils.JoinValues(fallbackKeys, ":");
 
                     Plugin.LogVerbose($"[SaveHandleForwardOverrideAudioEventsInFirearmTag] " +
                                             $"Attempting to load '{replacementKeysString}' and '{fallbackKeysString}'");
@@ -761,10 +761,11 @@ namespace Cyneno.SideloaderMint.Patchers
             // it.
             audioEvent.Clips = newClips;
             
-            var volumeRange = (addonAsset.AssetMapping as Addons.AddonManifest.AssetMapping.Audio)?.VolumeRange;
-            var volumeMultiplierRange = (addonAsset.AssetMapping as Addons.AddonManifest.AssetMapping.Audio)?.VolumeMultiplierRange;
-            var pitchRange = (addonAsset.AssetMapping as Addons.AddonManifest.AssetMapping.Audio)?.PitchRange;
-            var pitchMultiplierRange = (addonAsset.AssetMapping as Addons.AddonManifest.AssetMapping.Audio)?.PitchMultiplierRange;
+            var audioMapping = addonAsset.AssetMapping as Addons.AddonManifest.AssetMapping.Audio;
+            var volumeRange = audioMapping?.VolumeRange;
+            var volumeMultiplierRange = audioMapping?.VolumeMultiplierRange;
+            var pitchRange = audioMapping?.PitchRange;
+            var pitchMultiplierRange = audioMapping?.PitchMultiplierRange;
 
             // The absolute range is applied first and the multiplier second, so the multiplier
             // scales either the range set here or the event's existing one. Both factors are drawn

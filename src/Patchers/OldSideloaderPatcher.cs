@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection.Emit;
 using UnityEngine;
 using static System.Reflection.Emit.OpCodes;
-using Cyneno.SideloaderMint;
 
 namespace Cyneno.SideloaderMint.Patchers
 {

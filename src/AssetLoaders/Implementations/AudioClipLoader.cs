@@ -24,10 +24,11 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
                 {
                     // Only Audio mappings carry ranges. Any other mapping of this type leaves all
                     // four as null, and users of the entry must allow for that.
-                    float[] volumeRange = (assetMapping as AssetMapping.Audio)?.VolumeRange;
-                    float[] volumeMultiplierRange = (assetMapping as AssetMapping.Audio)?.VolumeMultiplierRange;
-                    float[] pitchRange = (assetMapping as AssetMapping.Audio)?.PitchRange;
-                    float[] pitchMultiplierRange = (assetMapping as AssetMapping.Audio)?.PitchMultiplierRange;
+                    AssetMapping.Audio audioMapping = assetMapping as AssetMapping.Audio;
+                    float[] volumeRange = audioMapping?.VolumeRange;
+                    float[] volumeMultiplierRange = audioMapping?.VolumeMultiplierRange;
+                    float[] pitchRange = audioMapping?.PitchRange;
+                    float[] pitchMultiplierRange = audioMapping?.PitchMultiplierRange;
                     
                     // One entry is shared by every target of this mapping.
                     AddonEntry addonEntry = new AddonEntry(addon, assetMapping.ResourceReferences, volumeRange, volumeMultiplierRange, pitchRange, pitchMultiplierRange);

@@ -51,7 +51,6 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
             foreach (AssetMapping assetMapping in addon.Manifest.AssetMappings
                          .Where(mapping => mapping.AssetType == SupportedAssetType))
             {
-                AddonAsset asset;
                 try
                 {
                     // A mapping without resource references is logged and skipped. The addon's
@@ -59,7 +58,7 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
                     if (assetMapping.ResourceReferences.Length == 0)
                     {
                         throw new ArgumentException(
-                            $"Asset mapping in '{addon.GUID}' for target " + $"'{Common.StringUtils.JoinValues(assetMapping.Targets)}' has no asset paths.");
+                            $"Asset mapping in '{addon.GUID}' for target '{Common.StringUtils.JoinValues(assetMapping.Targets)}' has no asset paths.");
                     }
 
                     // Only File references are checked for existence; other kinds pass unchecked.
@@ -79,7 +78,7 @@ namespace Cyneno.SideloaderMint.AssetLoaders.Implementations
                 }
 
                 // One asset object is shared by all targets of the mapping.
-                asset = new AddonAsset(assetMapping, addon);
+                var asset = new AddonAsset(assetMapping, addon);
 
                 foreach (string target in assetMapping.Targets)
                 {

@@ -1,5 +1,4 @@
 using System;
-using Cyneno.SideloaderMint.Common.Validation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
